@@ -135,7 +135,7 @@ namespace ClassLibrary
                             qrCode.InnerText = @"" + _qr + "?p=" + _key + "|2" + "|1" + "|" + _dhEmi.Substring(8, 2) + "|" + _vNF + "|" + _DigestValueHex + "|" + _tok + "|" + _cHashQRCode;
                             _infNFeSupl.AppendChild(qrCode);
 
-                            XmlElement _urlChave = doc.CreateElement("urlChave");
+                            XmlElement _urlChave = doc.CreateElement("urlChave", _url_portal);
                             _urlChave.InnerText = _url;
                             _infNFeSupl.AppendChild(_urlChave);
 

@@ -11,11 +11,11 @@ namespace ClassLibrary
 
         public Validate()
         {
-            this.erros = "Não foi encontrado erro(s) durante a validação";
         }
 
         public string validarXml(string xml, string xsd)
         {
+            this.erros = "Não foi encontrado erro(s) durante a validação";
             XmlReaderSettings objXmlReaderSettings = new XmlReaderSettings();
             objXmlReaderSettings.ValidationType = ValidationType.Schema;
             XmlSchemaSet schemaSet = new XmlSchemaSet();
