@@ -83,6 +83,12 @@ public class LibraryTests
         XmlDocument doc = SignedFile(new Signature().assinarXml(key, Serial, "", "", "http://qr", "", ""));
 
         Assert.Equal("http://qr?chCTe=" + key + "&tpAmb=1", doc.GetElementsByTagName("qrCodCTe")[0].InnerText);
+
+        key = Key("67");
+        File.WriteAllText(@"c:\temp\tmp\" + key + "-CTe-OS.xml",
+            "<CTeOS xmlns=\"http://www.portalfiscal.inf.br/cte\"><infCte Id=\"CTe" + key + "\" versao=\"3.00\"/></CTeOS>");
+        doc = SignedFile(new Signature().assinarXml(key, Serial, "", "", "http://qr", "", ""));
+        Assert.Equal("http://www.portalfiscal.inf.br/cte", doc.GetElementsByTagName("qrCodCTe")[0].NamespaceURI);
     }
 
     [Fact]

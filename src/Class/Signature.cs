@@ -45,7 +45,7 @@ namespace ClassLibrary
             string pasta = @"c:\temp\tmp\";
             string arquivo = pasta + _key + "-" + _tipo + ".xml";
             string arquivoass = pasta + _key + "-" + _tipo + "-ass.xml";
-            string _url_portal = @"http://www.portalfiscal.inf.br/" + _tipo.ToLower();
+            string _url_portal = @"http://www.portalfiscal.inf.br/" + _tipo.Split('-')[0].ToLower();
 
 
             if (File.Exists(arquivo))
@@ -82,7 +82,7 @@ namespace ClassLibrary
             doc.PreserveWhitespace = false;
             doc.Load(arquivo);
 
-            XmlNodeList requestNodes = doc.GetElementsByTagName(_tipo);
+            XmlNodeList requestNodes = doc.GetElementsByTagName(_tipo.Replace("-", ""));
             foreach (XmlNode req in requestNodes)
             {
 

@@ -65,7 +65,7 @@ namespace ClassLibrary
                 case 65:
                     return "NFe";
                 case 67:
-                    return "CTe-OS";
+                    return "Cte";
                 default:
                     return "NA";
             };
