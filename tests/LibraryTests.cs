@@ -100,6 +100,7 @@ public class LibraryTests
         string key = Key("55");
         File.WriteAllText(@"c:\temp\tmp\" + key + "-NFe.xml", "<NFe/>");
         Assert.Equal("0|Erro ao ler certificado", signature.assinarXml(key, "00", "", "", "", "", ""));
+        Assert.Equal("0|Tag infNFe não encontrada", signature.assinarXml(key, Serial, "", "", "", "", ""));
     }
 
     [Fact]

@@ -172,7 +172,7 @@ namespace ClassLibrary
                     }
                 }
             }
-            r = "1|" + arquivoass;
+            r = File.Exists(arquivoass) ? "1|" + arquivoass : "0|Tag inf" + _inf + " não encontrada";
             } catch (Exception ex)
             {
                 r = "0|" + ex.ToString();
