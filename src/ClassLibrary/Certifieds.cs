@@ -28,7 +28,7 @@ namespace ClassLibrary
 
             // Displays the certificate collection in a selection dialog box. 
             // The user can select only one certificate. 
-            X509Certificate2Collection fcollection = (X509Certificate2Collection)certCollection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+            X509Certificate2Collection fcollection = certCollection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
             X509Certificate2Collection scollection = X509Certificate2UI.SelectFromCollection(fcollection, "Certificados", "Selecionar um dos certificados listados", X509SelectionFlag.SingleSelection);
 
             

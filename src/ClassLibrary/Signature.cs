@@ -132,7 +132,7 @@ namespace ClassLibrary
                             XmlElement _infNFeSupl = doc.CreateElement("infNFeSupl", _url_portal);
 
                             XmlElement qrCode = doc.CreateElement("qrCode", _url_portal);
-                            qrCode.InnerText = @"" + _qr + "?p=" + _key + "|2" + "|1" + "|" + _dhEmi.Substring(8, 2) + "|" + _vNF + "|" + _DigestValueHex + "|" + _tok + "|" + _cHashQRCode;
+                            qrCode.InnerText = _qr + "?p=" + _key + "|2" + "|1" + "|" + _dhEmi.Substring(8, 2) + "|" + _vNF + "|" + _DigestValueHex + "|" + _tok + "|" + _cHashQRCode;
                             _infNFeSupl.AppendChild(qrCode);
 
                             XmlElement _urlChave = doc.CreateElement("urlChave", _url_portal);
@@ -149,7 +149,7 @@ namespace ClassLibrary
                             XmlElement _infCTeSupl = doc.CreateElement("infCTeSupl", _url_portal);
                             XmlElement _qrCodCTe = doc.CreateElement("qrCodCTe", _url_portal);
 
-                            _qrCodCTe.InnerText = @"" + _qr + "?chCTe=" + _key + "&tpAmb=1";
+                            _qrCodCTe.InnerText = _qr + "?chCTe=" + _key + "&tpAmb=1";
                             _infCTeSupl.AppendChild(_qrCodCTe);
                             _infCTeSupl.RemoveAttribute("xmlns");
 
@@ -224,10 +224,9 @@ namespace ClassLibrary
         public string stringToHex(string str)
         {
             StringBuilder sb = new StringBuilder();
-            string inputStr = str;
-            for (int i = 0; i < inputStr.Length; i++)
+            for (int i = 0; i < str.Length; i++)
             {
-                char t = inputStr[i];
+                char t = str[i];
                 sb.Append(((short)t).ToString("x"));
             }
             return sb.ToString();
