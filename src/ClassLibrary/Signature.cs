@@ -185,15 +185,15 @@ namespace ClassLibrary
 
         public string getValueXml(XmlDocument obj, string grupo, string elemento)
         {
-            XmlNodeList a = obj.GetElementsByTagName(grupo);
-            if (a.Count > 0)
+            XmlNodeList grupos = obj.GetElementsByTagName(grupo);
+            if (grupos.Count > 0)
             {
-                XmlNode b = a[0];
-                foreach (XmlNode c in b)
+                XmlNode noGrupo = grupos[0];
+                foreach (XmlNode filho in noGrupo)
                 {
-                    if (c.Name.Equals(elemento))
+                    if (filho.Name.Equals(elemento))
                     {
-                        return c.InnerText;
+                        return filho.InnerText;
                     }
                 }
             }
@@ -204,15 +204,15 @@ namespace ClassLibrary
 
         public string getValueXml(XmlElement obj, string grupo, string elemento)
         {
-            XmlNodeList a = obj.GetElementsByTagName(grupo);
-            if (a.Count > 0)
+            XmlNodeList grupos = obj.GetElementsByTagName(grupo);
+            if (grupos.Count > 0)
             {
-                XmlNode b = a[0];
-                foreach (XmlNode c in b)
+                XmlNode noGrupo = grupos[0];
+                foreach (XmlNode filho in noGrupo)
                 {
-                    if (c.Name.Equals(elemento))
+                    if (filho.Name.Equals(elemento))
                     {
-                        return c.InnerText;
+                        return filho.InnerText;
                     }
                 }
             }
@@ -236,9 +236,9 @@ namespace ClassLibrary
         {
             using (var sha = new SHA1Managed())
             {
-                byte[] encryptedBytes = sha.ComputeHash(Encoding.UTF8.GetBytes(input));
-                var sb = new StringBuilder(encryptedBytes.Length * 2);
-                foreach (byte b in encryptedBytes)
+                byte[] hashBytes = sha.ComputeHash(Encoding.UTF8.GetBytes(input));
+                var sb = new StringBuilder(hashBytes.Length * 2);
+                foreach (byte b in hashBytes)
                 {
                     sb.Append(b.ToString("X2"));
                 }

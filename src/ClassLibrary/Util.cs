@@ -15,7 +15,7 @@ namespace ClassLibrary
         {
                 string _dt = DateTime.Now.ToShortDateString();
                 string _hr = DateTime.Now.ToShortTimeString();
-                string _ms = System.Net.Dns.GetHostName();
+                string _maquina = System.Net.Dns.GetHostName();
 
                 string _pastaLog = @"c:\temp\log\";
                 string nomeArqLog = _pastaLog + @"c" + _dt.Substring(6, 4) + _dt.Substring(3, 2) + _dt.Substring(0, 2) + "sharp.txt";
@@ -24,7 +24,7 @@ namespace ClassLibrary
 
                 using (w)
                 {
-                    w.WriteLine(_hr + " " + _ms + " " + txt);
+                    w.WriteLine(_hr + " " + _maquina + " " + txt);
                 }
 
              }
